@@ -490,13 +490,23 @@ namespace Updater
 
 		private static Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
 		{
-			// The tray icon library is loaded from an embedded resource. Other names return null
-			// so normal resolution proceeds.
+			// The tray icon library is loaded from an embedded resource. Other libraries are
+			// embedded under their file name, because the launcher copies only its exe into the
+			// game folder; a name with no such resource returns null so normal resolution proceeds.
 			if (args.Name.Contains("Hardcodet"))
 			{
 				return Assembly.Load(Properties.Resources.Hardcodet_Wpf_TaskbarNotification);
 			}
-			return null;
+			using (Stream stream = typeof(MainWindow).Assembly.GetManifestResourceStream(new AssemblyName(args.Name).Name + ".dll"))
+			{
+				if (stream == null)
+				{
+					return null;
+				}
+				MemoryStream buffer = new MemoryStream();
+				stream.CopyTo(buffer);
+				return Assembly.Load(buffer.ToArray());
+			}
 		}
 
 		private void Grid_MouseDown(object sender, MouseButtonEventArgs e)
@@ -557,7 +567,7 @@ namespace Updater
 		private void CreateCommands()
 		{
 			ExitCommand = new RelayCommand(delegate { ShutdownLauncher(); });
-			TrayCommand = new RelayCommand(delegate { WindowState = WindowState.Minimized; });
+			TrayCommand = new RelayCommand(delegate { MinimizeToTray(); });
 			OpenFromTrayCommand = new RelayCommand(delegate { WindowState = WindowState.Normal; });
 			// The cancel command pauses or resumes the update. It is enabled only while busy with
 			// a pausable operation.

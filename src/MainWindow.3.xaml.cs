@@ -44,6 +44,7 @@ namespace Updater
         private LocString _updateSuccess = new LocString("Обновление завершено успешно", "Update completed successfully", "อัปเดตเสร็จสมบูรณ์");
         private LocString _updateError = new LocString("Произошли ошибки при обновлении", "Errors occurred during update", "เกิดข้อผิดพลาดระหว่างอัปเดต");
         private LocString _checkFiles = new LocString("Проверка файлов для обновления", "Checking files for update", "กำลังตรวจสอบไฟล์สำหรับอัปเดต");
+        private LocString _checkFilesPreparing = new LocString("Подготовка к проверке файлов", "Preparing file verification", "กำลังเตรียมตรวจสอบไฟล์");
         private LocString _cleanExtraFiles = new LocString("Удаление лишних файлов", "Removing unlisted files", "กำลังลบไฟล์ที่ไม่อยู่ในแพตช์");
         private LocString _selfUpdateStr = new LocString("Доступна новая версия лаунчера", "New version of updater is available", "มีเวอร์ชันใหม่ของลอนเชอร์");
         private LocString _maintenanceStr = new LocString("Лаунчер находится на обслуживании. Скачайте патч с сайта.", "Updater is under maintenance. Please download the patch from the website.", "ลอนเชอร์อยู่ระหว่างการบำรุงรักษา โปรดดาวน์โหลดแพตช์จากเว็บไซต์");
@@ -208,6 +209,11 @@ namespace Updater
         private void MinimizeToTray()
         {
             WindowState = WindowState.Minimized;
+            // Before startup has created the tray icon, the window stays on the taskbar, since
+            // nothing could bring a hidden window back.
+            if (_trayIcon == null) return;
+            Hide();
+            _trayIcon.Visible = true;
         }
 
         /// <summary>

@@ -25,13 +25,13 @@ namespace Updater
             IsUpdateCompleted = false;
             MaxProgressFull = ProgressFull = 0;
             _cts = new CancellationTokenSource();
-            ct = _cts.Token;
+            var ct = _cts.Token;
 
-            // ClientDir, the patch URL and the token are copied to locals here on the UI thread.
+            // SavePath, the patch URL and the token are copied to locals here on the UI thread.
             // The background task then uses values fixed at start, even if the fields change
             // later.
-            string operationRoot = ClientDir;
-            string patchUrl = GetCurrentPatchUrl();
+            string operationRoot = SavePath;
+            string patchUrl = GetPatchPath();
             CancellationToken token = ct;
 
             // If the token is already cancelled when StartNew runs, the delegate never executes,

@@ -41,6 +41,7 @@ namespace Updater
         private DispatcherTimer _statusTimer;
         private IInputElement _folderPreviousFocus;
         private volatile bool _hasError;
+        private bool _verificationServerFailure;
         private long _bytesReceivedAtLastTick;
         private long _allBytes;
         private const int VERSION = 3;

@@ -15,7 +15,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using Updater.DataContractModels;
 using Updater.Localization;
-using Updater.Localization.Locales;
 using Updater.UtilsClasses;
 using WinForms = System.Windows.Forms;
 namespace Updater

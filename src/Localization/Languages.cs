@@ -1,0 +1,9 @@
+namespace Updater.Localization
+{
+    public enum Languages
+    {
+        Rus,
+        Eng,
+        Thai
+    }
+}
