@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using Updater.Properties;
@@ -170,29 +171,31 @@ namespace Updater
 
         private void ShowHomeTab()
         {
-            SmokeActiveSection = "home";
-            HomeContent.Visibility = Visibility.Visible;
-            AuthContent.Visibility = Visibility.Collapsed;
-            NewsContent.Visibility = Visibility.Collapsed;
-            SettingsContent.Visibility = Visibility.Collapsed;
-            AnimateSmokeSection("home");
-            DionTownButton.Style = (Style)FindResource("TabButtonActive");
-            NewsButton.Style = (Style)FindResource("TabButton");
-            SettingsButton.Style = (Style)FindResource("TabButton");
+            ShowSection("home", HomeContent, DionTownButton);
         }
 
         private void ShowNewsTab()
         {
-            SmokeActiveSection = "news";
-            HomeContent.Visibility = Visibility.Collapsed;
-            AuthContent.Visibility = Visibility.Collapsed;
-            NewsContent.Visibility = Visibility.Visible;
-            SettingsContent.Visibility = Visibility.Collapsed;
-            AnimateSmokeSection("news");
-            DionTownButton.Style = (Style)FindResource("TabButton");
-            NewsButton.Style = (Style)FindResource("TabButtonActive");
-            SettingsButton.Style = (Style)FindResource("TabButton");
+            ShowSection("news", NewsContent, NewsButton);
             LoadNewsAsync();
+        }
+
+        /// <summary>
+        /// The same switch as ShowSettingsTab: one content panel and one tab button active, the
+        /// others collapsed and plain.
+        /// </summary>
+        private void ShowSection(string section, UIElement content, Button tab)
+        {
+            SmokeActiveSection = section;
+            foreach (var view in new[] { HomeContent, AuthContent, NewsContent, SettingsContent })
+            {
+                view.Visibility = view == content ? Visibility.Visible : Visibility.Collapsed;
+            }
+            AnimateSmokeSection(section);
+            foreach (var button in new[] { DionTownButton, NewsButton, SettingsButton })
+            {
+                button.Style = (Style)FindResource(button == tab ? "TabButtonActive" : "TabButton");
+            }
         }
 
         private FrameworkElement GetSmokeSectionView(string section)
