@@ -63,7 +63,7 @@ namespace Updater.Tests
 
         private void Answer(HttpListenerContext context)
         {
-            var relative = Uri.UnescapeDataString(context.Request.Url.AbsolutePath.TrimStart('/'));
+            var relative = Uri.UnescapeDataString(context.Request.Url.AbsolutePath.Substring(1));
             Requests.AddOrUpdate(relative, 1, (key, count) => count + 1);
             Queries[relative] = context.Request.Url.Query;
             var path = Path.Combine(Root, relative.Replace('/', Path.DirectorySeparatorChar));

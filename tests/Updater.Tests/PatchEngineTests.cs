@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.IO.Hashing;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -153,6 +154,7 @@ namespace Updater.Tests
             Assert.True(File.Exists(Path.Combine(_root, "System-ru", "user.ini")));
             Assert.True(File.Exists(Path.Combine(_root, "system", "extra.dat")));
             Assert.Equal("a", ReadLocal("data/a.txt"));
+            WriteLocal("data/old.txt", "stale");
             Assert.Empty(UpdateUtils.CleanExtraFiles(null, _root, files, UpdateTypes.Incremental, CancellationToken.None));
         }
 
@@ -416,7 +418,7 @@ namespace Updater.Tests
 
         private static string Hash(byte[] data)
         {
-            return UpdateUtils.ComputeHash(new MemoryStream(data), CancellationToken.None);
+            return XxHash64.HashToUInt64(data).ToString("x16");
         }
 
         private static void Link(string target, string link)
