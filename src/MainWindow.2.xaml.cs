@@ -123,6 +123,7 @@ namespace Updater
 
 		private void SetLanguage()
 		{
+			LanguagePreferences.StatePath = Path.Combine(Path.GetDirectoryName(GetPersistedGameDirectoryPath()), LanguageStateFileName);
 			LangInfo.Lang = LanguagePreferences.Load(out _hasConfirmedLanguage);
 		}
 
@@ -488,6 +489,12 @@ namespace Updater
 			return false;
 		}
 
+		/// <summary>
+		/// An assembly loaded from bytes is in no load context, so the event is raised again for
+		/// every assembly that asks for its name; a second copy would not share its types.
+		/// </summary>
+		private static readonly Dictionary<string, Assembly> _embeddedAssemblies = new Dictionary<string, Assembly>(StringComparer.OrdinalIgnoreCase);
+
 		private static Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
 		{
 			// The tray icon library is loaded from an embedded resource. Other libraries are
@@ -497,15 +504,24 @@ namespace Updater
 			{
 				return Assembly.Load(Properties.Resources.Hardcodet_Wpf_TaskbarNotification);
 			}
-			using (Stream stream = typeof(MainWindow).Assembly.GetManifestResourceStream(new AssemblyName(args.Name).Name + ".dll"))
+			string name = new AssemblyName(args.Name).Name;
+			lock (_embeddedAssemblies)
 			{
-				if (stream == null)
+				Assembly loaded;
+				if (_embeddedAssemblies.TryGetValue(name, out loaded))
 				{
-					return null;
+					return loaded;
 				}
-				MemoryStream buffer = new MemoryStream();
-				stream.CopyTo(buffer);
-				return Assembly.Load(buffer.ToArray());
+				using (Stream stream = typeof(MainWindow).Assembly.GetManifestResourceStream(name + ".dll"))
+				{
+					if (stream == null)
+					{
+						return null;
+					}
+					MemoryStream buffer = new MemoryStream();
+					stream.CopyTo(buffer);
+					return _embeddedAssemblies[name] = Assembly.Load(buffer.ToArray());
+				}
 			}
 		}
 

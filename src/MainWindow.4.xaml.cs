@@ -585,6 +585,11 @@ namespace Updater
                     _isNewsLoaded = true;
                     _newsLoadedLang = lang;
                     ApplyHomeNews(_cachedNewsFeed);
+                    foreach (var item in _cachedNewsFeed.News)
+                    {
+                        Uri uri;
+                        item.ImageUrl = TryCreateNewsImageUri(item.ImageUrl, out uri) ? uri.AbsoluteUri : null;
+                    }
                     NewsItemsControl.ItemsSource = _cachedNewsFeed.News;
                     NewsScrollViewer.Visibility = Visibility.Visible;
                 }

@@ -62,6 +62,7 @@ namespace Updater
         private const string GameDirectoryArgument = "--game-dir";
         private const string LauncherStateDirectoryName = "Symeria";
         private const string LauncherStateFileName = "game_dir.txt";
+        private const string LanguageStateFileName = "language.txt";
         private const string DefaultGameDirectoryName = "Symeria";
         private const string UpdateConfigCacheFileName = "update_config.xml";
         private const string DefaultPatchUrl = "https://patch.launcher.example/game/patch/";

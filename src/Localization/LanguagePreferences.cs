@@ -1,20 +1,24 @@
 using System;
 using System.Globalization;
-using Updater.Properties;
+using System.IO;
 
 namespace Updater.Localization
 {
     /// <summary>
-    /// The chosen language is kept in the user settings beside SavePath. Until the player confirms
-    /// one, the language of the Windows interface is suggested.
+    /// The chosen language is kept in a file of the per-user folder that also records the game
+    /// folder, because user settings are kept per exe location and the launcher's copy in the game
+    /// folder must find the choice too. Until the player confirms one, the language of the Windows
+    /// interface is suggested.
     /// </summary>
     public static class LanguagePreferences
     {
+        public static string StatePath { get; set; }
+
         public static Languages Load(out bool confirmed)
         {
             Languages saved = Languages.Eng;
-            confirmed = Settings.Default.LanguageConfirmed &&
-                Enum.TryParse(Settings.Default.Language, out saved) &&
+            confirmed = File.Exists(StatePath) &&
+                Enum.TryParse(File.ReadAllText(StatePath).Trim(), out saved) &&
                 Enum.IsDefined(typeof(Languages), saved);
             if (confirmed)
             {
@@ -34,9 +38,8 @@ namespace Updater.Localization
 
         public static void SaveConfirmed(Languages language)
         {
-            Settings.Default.Language = language.ToString();
-            Settings.Default.LanguageConfirmed = true;
-            Settings.Default.Save();
+            Directory.CreateDirectory(Path.GetDirectoryName(StatePath));
+            File.WriteAllText(StatePath, language.ToString());
         }
     }
 }

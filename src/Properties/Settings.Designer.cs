@@ -45,29 +45,5 @@ namespace Updater.Properties {
                 this["DownloadThreadCount"] = value;
             }
         }
-        
-        [global::System.Configuration.UserScopedSettingAttribute()]
-        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
-        public string Language {
-            get {
-                return ((string)(this["Language"]));
-            }
-            set {
-                this["Language"] = value;
-            }
-        }
-        
-        [global::System.Configuration.UserScopedSettingAttribute()]
-        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("False")]
-        public bool LanguageConfirmed {
-            get {
-                return ((bool)(this["LanguageConfirmed"]));
-            }
-            set {
-                this["LanguageConfirmed"] = value;
-            }
-        }
     }
 }

@@ -108,7 +108,7 @@ namespace Updater.UtilsClasses
             string unpacked = target + "." + id + ".tmp";
             try
             {
-                Download(url, archive, token, bytesReceived);
+                Download(url, archive, token, waitIfPaused, bytesReceived);
                 waitIfPaused(token);
                 Unpack(archive, unpacked, file.Size, token);
                 waitIfPaused(token);
@@ -141,7 +141,8 @@ namespace Updater.UtilsClasses
         /// Disposing the response on cancel ends a read that would otherwise wait on a stalled
         /// connection.
         /// </summary>
-        private static void Download(string url, string path, CancellationToken token, Action<long> bytesReceived)
+        private static void Download(string url, string path, CancellationToken token, Action<CancellationToken> waitIfPaused,
+            Action<long> bytesReceived)
         {
             using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, url))
             {
@@ -157,6 +158,7 @@ namespace Updater.UtilsClasses
                         int read;
                         while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
                         {
+                            waitIfPaused(token);
                             token.ThrowIfCancellationRequested();
                             output.Write(buffer, 0, read);
                             bytesReceived(read);

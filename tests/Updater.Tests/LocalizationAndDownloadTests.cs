@@ -66,7 +66,7 @@ namespace Updater.Tests
             _server.Write("news.json", Encoding.UTF8.GetBytes(
                 "{\"news\":[{\"tag\":\"update\",\"title\":\"Patch\",\"content\":\"Text\",\"date\":\"2026-05-26\",\"imageUrl\":\"img/a.png\"}]}"));
             _server.Write("status/server_status.json", Encoding.UTF8.GetBytes(
-                "{\"updatedAt\":\"2026-05-26T10:00:00Z\",\"servers\":[{\"code\":\"AS\",\"name\":\"Symeria\",\"online\":120,\"max\":10000,\"status\":\"online\"}]}"));
+                "{\"updatedAt\":\"2026-05-26T10:00:00Z\",\"servers\":[{\"code\":\"AS\",\"name\":\"Main\",\"online\":120,\"max\":10000,\"status\":\"online\"}]}"));
 
             var news = DownloadUtils.GetNewsFeed(_server.BaseUrl, " ", "th");
             var status = DownloadUtils.GetServerStatus(_server.BaseUrl + "status", null);
@@ -156,11 +156,25 @@ namespace Updater.Tests
         [Fact]
         public void ConfirmedLanguageIsLoadedBack()
         {
-            LanguagePreferences.SaveConfirmed(Languages.Thai);
+            var folder = TempFolder.Create();
+            var previous = LanguagePreferences.StatePath;
+            try
+            {
+                LanguagePreferences.StatePath = Path.Combine(folder, "state", "language.txt");
+                bool confirmed;
+                LanguagePreferences.Load(out confirmed);
+                Assert.False(confirmed);
 
-            bool confirmed;
-            Assert.Equal(Languages.Thai, LanguagePreferences.Load(out confirmed));
-            Assert.True(confirmed);
+                LanguagePreferences.SaveConfirmed(Languages.Thai);
+
+                Assert.Equal(Languages.Thai, LanguagePreferences.Load(out confirmed));
+                Assert.True(confirmed);
+            }
+            finally
+            {
+                LanguagePreferences.StatePath = previous;
+                TempFolder.Delete(folder);
+            }
         }
     }
 }

@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using Updater.UtilsClasses;
 using Xunit;
 
 namespace Updater.Tests
@@ -100,7 +101,7 @@ namespace Updater.Tests
 
         private int RunUpdater(string package, int processId)
         {
-            var updater = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Symeria.SelfUpdater.exe");
+            var updater = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, LauncherSelfUpdateService.SelfUpdaterFileName);
             var arguments = string.Join(" ", Quote(updater),
                 "--package", Quote(package),
                 "--target", Quote(_target),
@@ -139,7 +140,7 @@ namespace Updater.Tests
 
         private string WriteZip(params Tuple<string, string>[] entries)
         {
-            var package = Path.Combine(_staging, "Symeria.zip");
+            var package = Path.Combine(_staging, "launcher.zip");
             using (var archive = ZipFile.Open(package, ZipArchiveMode.Create))
             {
                 foreach (var entry in entries)
