@@ -310,7 +310,7 @@ namespace Updater
             SettingsButton.Style = (Style)FindResource("TabButtonActive");
             RadioRus.IsChecked = LangInfo.Lang == Languages.Rus;
             RadioEng.IsChecked = LangInfo.Lang == Languages.Eng;
-            RadioThai.IsChecked = false;
+            RadioThai.IsChecked = LangInfo.Lang == Languages.Thai;
             RefreshPathFields();
             // Deferred to Input priority so focus is set after the visibility changes above have
             // been processed.

@@ -598,7 +598,7 @@ namespace Updater
 
         public bool IsSearching
         {
-            get => !_isSearching;
+            get => _isSearching;
             set
             {
                 if (_isSearching != value)

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Cache;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Updater.DataContractModels;
 
@@ -33,8 +34,8 @@ namespace Updater.UtilsClasses
         /// <summary>
         /// Builds the package URI from SelfUpdatePath and an optional SelfUpdateFile. A non-file
         /// absolute URI is used as is when it already names a .zip or .exe and no file is given.
-        /// Otherwise the file name is appended, defaulting to Symeria.exe. Everything else,
-        /// including file: URIs, is treated as a local path and made absolute.
+        /// Otherwise the file name is appended, defaulting to Symeria.exe. Everything else is
+        /// treated as a local path and made absolute, a file: URI by its local path.
         /// </summary>
         public static Uri ResolvePackageUri(UpdateConfig config)
         {
@@ -61,7 +62,9 @@ namespace Updater.UtilsClasses
                 return new Uri(EnsureUriDirectory(root), selfUpdateFile);
             }
 
-            var localPath = selfUpdatePath;
+            var localPath = root != null && selfUpdatePath.StartsWith(Uri.UriSchemeFile + ":", StringComparison.OrdinalIgnoreCase)
+                ? root.LocalPath
+                : selfUpdatePath;
             if (!IsPackageFileName(Path.GetFileName(localPath)))
             {
                 if (string.IsNullOrWhiteSpace(selfUpdateFile))
@@ -186,7 +189,7 @@ namespace Updater.UtilsClasses
                 WindowStyle = ProcessWindowStyle.Hidden
             };
 
-            Process.Start(startInfo);
+            Process.Start(startInfo)?.Dispose();
         }
 
         /// <summary>
@@ -363,12 +366,13 @@ namespace Updater.UtilsClasses
 
         /// <summary>
         /// A null value becomes an empty quoted argument. Embedded double quotes are
-        /// backslash-escaped.
+        /// backslash-escaped, and backslashes before a quote or the closing quote are doubled, so
+        /// a folder ending in a separator does not escape the closing quote.
         /// </summary>
         private static string Quote(string value)
         {
-            value = value ?? string.Empty;
-            return "\"" + value.Replace("\"", "\\\"") + "\"";
+            value = Regex.Replace(value ?? string.Empty, @"(\\*)""", @"$1$1\""");
+            return "\"" + Regex.Replace(value, @"(\\+)$", "$1$1") + "\"";
         }
 
         private static Uri EnsureUriDirectory(Uri uri)

@@ -71,6 +71,11 @@ namespace Updater.Tests
             Assert.Equal(package, File.ReadAllBytes(path));
             Assert.StartsWith(Path.Combine(_root, ".selfupdate", "staging", "v4_"), path);
             Assert.True(LauncherSelfUpdateService.IsUpdateAvailable(config, 3));
+
+            Directory.CreateDirectory(Path.Combine(_root, "mirror"));
+            File.WriteAllBytes(Path.Combine(_root, "mirror", "Launcher_v4.zip"), package);
+            config.SelfUpdatePath = new Uri(Path.Combine(_root, "mirror")).AbsoluteUri;
+            Assert.Equal(package, File.ReadAllBytes(await LauncherSelfUpdateService.DownloadPackageAsync(config, _root, null)));
         }
     }
 }
