@@ -328,7 +328,7 @@ namespace Updater
                 SelfUpdatePath = "https://patch.site.example/game/updater/",
                 SelfUpdateFile = "SymeriaLauncher_v3.zip",
                 SelfUpdateRequired = false,
-                UpdaterVersion = 3,
+                UpdaterVersion = VERSION,
                 UpdaterDisplayVersion = DISPLAY_VERSION,
                 GameStartPathRu = "System-ru/L2.exe",
                 GameStartPathEng = "System-eu/L2.exe",
@@ -359,7 +359,7 @@ namespace Updater
         {
             return Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "Symeria",
+                LauncherStateDirectoryName,
                 UpdateConfigCacheFileName);
         }
 
@@ -705,14 +705,14 @@ namespace Updater
                 var launcherDirectory = Path.GetDirectoryName(GetCurrentLauncherPath());
                 var configuredDirectory = GetConfiguredGameDirectory();
                 if ((!string.IsNullOrWhiteSpace(configuredDirectory) && PathsEqual(launcherDirectory, configuredDirectory)) ||
-                    !File.Exists(Path.Combine(launcherDirectory, "Symeria.SelfUpdater.exe")))
+                    !File.Exists(Path.Combine(launcherDirectory, LauncherSelfUpdateService.SelfUpdaterFileName)))
                 {
                     return;
                 }
 
                 var persisted = LauncherSelfUpdateService.GetPersistedInstallDirectory();
                 if (!string.IsNullOrWhiteSpace(persisted) && Directory.Exists(persisted) &&
-                    File.Exists(Path.Combine(persisted, "Symeria.SelfUpdater.exe")))
+                    File.Exists(Path.Combine(persisted, LauncherSelfUpdateService.SelfUpdaterFileName)))
                 {
                     return;
                 }
@@ -996,7 +996,7 @@ namespace Updater
                 // Fall through to the user's Documents folder.
             }
 
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Symeria");
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), DefaultGameDirectoryName);
         }
 
         /// <summary>
@@ -1007,7 +1007,7 @@ namespace Updater
         {
             try
             {
-                var candidate = Path.Combine(Path.GetFullPath(parentDirectory), "Symeria");
+                var candidate = Path.Combine(Path.GetFullPath(parentDirectory), DefaultGameDirectoryName);
                 return IsUnsafeGameDirectory(candidate) ? null : candidate;
             }
             catch

@@ -678,8 +678,8 @@ namespace Updater
             // The launcher server is matched by code "AS" or name "Symeria", trimmed and
             // case-insensitive.
             return server != null
-                && (string.Equals(server.Code?.Trim(), "AS", StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(server.Name?.Trim(), "Symeria", StringComparison.OrdinalIgnoreCase));
+                && (string.Equals(server.Code?.Trim(), LauncherServerStatusCode, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(server.Name?.Trim(), LauncherServerName, StringComparison.OrdinalIgnoreCase));
         }
 
         private void ApplyServerStatus(ServerStatusFeed feed)
@@ -700,8 +700,8 @@ namespace Updater
                 // feed is nulled so the row is marked stale.
                 symeriaServer = new ServerStatusItem
                 {
-                    Code = "AS",
-                    Name = "Symeria",
+                    Code = LauncherServerStatusCode,
+                    Name = LauncherServerName,
                     Online = 0,
                     Max = 10000,
                     Status = "offline"

@@ -73,12 +73,12 @@ namespace Updater
             var serverName = string.IsNullOrWhiteSpace(item.Name) ? "Symeria" : item.Name.Trim();
             // For the first two rows, the name and code below are fixed and ignore the item's own
             // values.
-            if (index == 0) serverName = "Symeria";
-            else if (index == 1) serverName = "Symeria";
+            if (index == 0) serverName = LauncherServerName;
+            else if (index == 1) serverName = SpecialGlobalServerName;
 
             var codeSource = string.IsNullOrWhiteSpace(item.Code) ? serverName.Substring(0, 1) : item.Code.Trim();
-            if (index == 0) codeSource = "AS";
-            else if (index == 1) codeSource = "AS";
+            if (index == 0) codeSource = LauncherServerStatusCode;
+            else if (index == 1) codeSource = SpecialGlobalServerCode;
             // Keeps the first two letters or digits, upper-cased, so "e-u1" becomes "EU". If none
             // are left, it falls back to the first letter of the name, which is never empty here.
             var serverCode = new string(codeSource.Where(char.IsLetterOrDigit).Take(2).ToArray()).ToUpperInvariant();

@@ -769,7 +769,7 @@ namespace Updater
 
         private async System.Threading.Tasks.Task<bool> TryStartLauncherSelfUpdateAsync()
         {
-            if (!LauncherSelfUpdateService.IsUpdateAvailable(_updateConfig, 3))
+            if (!LauncherSelfUpdateService.IsUpdateAvailable(_updateConfig, VERSION))
                 return false;
 
             string title = T("Обновление лаунчера", "Launcher Update", "อัปเดตลอนเชอร์");

@@ -294,7 +294,7 @@ namespace Updater.UtilsClasses
             Directory.CreateDirectory(Path.GetDirectoryName(stagedSelfUpdaterPath));
             // The exe resource is required; the .config resource is optional.
             ExtractResource(SelfUpdaterFileName, stagedSelfUpdaterPath, true);
-            ExtractResource("Symeria.SelfUpdater.exe.config", stagedSelfUpdaterPath + ".config", false);
+            ExtractResource(SelfUpdaterFileName + ".config", stagedSelfUpdaterPath + ".config", false);
         }
 
         private static void ExtractResource(string resourceName, string destinationPath, bool required)
