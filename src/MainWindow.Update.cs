@@ -195,7 +195,7 @@ namespace Updater
 		/// CommandManager.InvalidateRequerySuggested makes buttons re-query whether they can
 		/// execute once IsBusy is cleared.
 		/// </summary>
-		private void UpdateEnd([NotNull] Task obj)
+		private void UpdateEnd([NotNull] Task task)
 		{
 			_isPauseSupported = false;
 			IsPaused = false;
@@ -345,9 +345,9 @@ namespace Updater
 				_filesDone = 0;
 				ProgressFull = 0.0;
 			});
-			List<FileModel> list = new List<FileModel>();
+			List<FileModel> filesForUpdate = new List<FileModel>();
 			FileVerificationCache hashCache = useHashCache ? FileVerificationCache.Load(rootPath) : null;
-			int num = 0;
+			int checkedCount = 0;
 			int lastReported = 0;
 			try
 			{
@@ -357,11 +357,11 @@ namespace Updater
 					token.ThrowIfCancellationRequested();
 					// A cache hit skips hashing the file. A failed check drops the entry, so the
 					// next run hashes that file again rather than trusting stale data.
-					bool flag = hashCache != null && hashCache.TryAccept(rootPath, model);
-					if (!flag)
+					bool isValid = hashCache != null && hashCache.TryAccept(rootPath, model);
+					if (!isValid)
 					{
-						flag = UpdateUtils.CheckFile(rootPath, model, type, propagateExceptions: false, token);
-						if (flag)
+						isValid = UpdateUtils.CheckFile(rootPath, model, type, propagateExceptions: false, token);
+						if (isValid)
 						{
 							hashCache?.MarkValid(rootPath, model);
 						}
@@ -370,23 +370,23 @@ namespace Updater
 							hashCache?.Remove(model);
 						}
 					}
-					if (!flag)
+					if (!isValid)
 					{
-						list.Add(model);
+						filesForUpdate.Add(model);
 					}
-					num++;
+					checkedCount++;
 					// Reports every 25 files plus the last one, to limit dispatcher round trips.
 					// For 60 files, progress is pushed at 25, 50 and 60.
-					if (num == filesArray.Length || num - lastReported >= 25)
+					if (checkedCount == filesArray.Length || checkedCount - lastReported >= 25)
 					{
-						int progress = num;
+						int progress = checkedCount;
 						Dispatcher.Invoke(delegate
 						{
 							ProgressFull = progress;
 							_filesDone = progress;
 							OnPropertyChanged(nameof(SmokeFileProgressText));
 						});
-						lastReported = num;
+						lastReported = checkedCount;
 					}
 				}
 			}
@@ -396,7 +396,7 @@ namespace Updater
 				// exception.
 				hashCache?.Save();
 			}
-			return list.ToArray();
+			return filesForUpdate.ToArray();
 		}
 
 		private void DownloadAndUnpacking(FileModel[] filesForUpdate, CancellationToken token, string operationRoot, Action<FileModel> installed = null)
@@ -431,8 +431,8 @@ namespace Updater
 				// Swaps in the current total and keeps the difference, so each one-second tick
 				// shows the bytes received since the previous tick. For example, 5242880 now and
 				// 3145728 before gives "2.00 MiB/s · 5.0 MiB".
-				long num = allBytes - Interlocked.Exchange(ref _bytesReceivedAtLastTick, allBytes);
-				DownloadSpeed = string.Format(CultureInfo.CurrentCulture, "{0:0.00} MiB/s · {1:0.0} MiB", (double)num / 1048576.0, (double)allBytes / 1048576.0);
+				long bytesSinceLastTick = allBytes - Interlocked.Exchange(ref _bytesReceivedAtLastTick, allBytes);
+				DownloadSpeed = string.Format(CultureInfo.CurrentCulture, "{0:0.00} MiB/s · {1:0.0} MiB", bytesSinceLastTick / 1048576.0, allBytes / 1048576.0);
 			}, Dispatcher);
 			try
 			{

@@ -18,21 +18,20 @@ namespace Updater
 
             // Reset per-run state so a previous run's error or verified flag does not leak into
             // this one.
-            this._hasError = false;
-            this._verifiedThisSession = false;
-            this._verificationServerFailure = false;
+            _hasError = false;
+            _verifiedThisSession = false;
+            _verificationServerFailure = false;
             Info = _checkFilesPreparing;
             IsUpdateCompleted = false;
             MaxProgressFull = ProgressFull = 0;
             _cts = new CancellationTokenSource();
-            var ct = _cts.Token;
 
             // SavePath, the patch URL and the token are copied to locals here on the UI thread.
             // The background task then uses values fixed at start, even if the fields change
             // later.
             string operationRoot = SavePath;
             string patchUrl = GetPatchPath();
-            CancellationToken token = ct;
+            CancellationToken token = _cts.Token;
 
             // If the token is already cancelled when StartNew runs, the delegate never executes,
             // so no cancel text is shown.
@@ -52,9 +51,9 @@ namespace Updater
                             Info = Loc("Проверка целостности файлов...", "Verifying file integrity...", "กำลังตรวจสอบความสมบูรณ์ของไฟล์...");
                         });
 
-                        var updateInfo = GetUpdateInfoSnapshotWithFallback(patchUrl, token, out var _baseUrl, false);
+                        var updateInfo = GetUpdateInfoSnapshotWithFallback(patchUrl, token, out var activePatchUrl, false);
                         var model = updateInfo.Model;
-                        _patchDownloadUrl = ResolvePatchDownloadUrl(_baseUrl, model);
+                        _patchDownloadUrl = ResolvePatchDownloadUrl(activePatchUrl, model);
 
                         _rootFolderName = model.Folder.Name;
 
