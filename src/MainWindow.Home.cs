@@ -216,8 +216,8 @@ namespace Updater
             if (string.IsNullOrWhiteSpace(url)) return;
             try
             {
-                System.Diagnostics.Process.Start(
-                    new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+                Process.Start(
+                    new ProcessStartInfo(url) { UseShellExecute = true });
             }
             catch
             {
@@ -246,7 +246,7 @@ namespace Updater
             ShowNewsTab();
         }
 
-        private System.Windows.Threading.DispatcherTimer _clientUpdateTimer;
+        private DispatcherTimer _clientUpdateTimer;
         private ClientUpdateMonitor _clientUpdateMonitor;
 
         private void StartClientUpdatePolling()
@@ -274,7 +274,7 @@ namespace Updater
                             true);
                         var files = UpdateUtils.GetAllFileInfos(
                             snapshot.Model.Folder,
-                            Updater.Models.UpdateTypes.Full,
+                            UpdateTypes.Full,
                             snapshot.Model.Folder.Name);
 
                         // A manifest that fails validation throws here, so it is never remembered.
@@ -300,7 +300,7 @@ namespace Updater
                 },
                 snapshot => LocalPatchState.IsCurrent(SavePath, snapshot.Sha256));
 
-            _clientUpdateTimer = new System.Windows.Threading.DispatcherTimer
+            _clientUpdateTimer = new DispatcherTimer
             {
                 Interval = ClientUpdateMonitor.Interval
             };
@@ -382,7 +382,7 @@ namespace Updater
             {
                 Dispatcher.BeginInvoke(
                     new Action(TryShowClientUpdateOffer),
-                    System.Windows.Threading.DispatcherPriority.Background);
+                    DispatcherPriority.Background);
             }
         }
 
@@ -398,11 +398,11 @@ namespace Updater
                 _isGameStarting ||
                 !IsVisible ||
                 !IsActive ||
-                WindowState == System.Windows.WindowState.Minimized ||
+                WindowState == WindowState.Minimized ||
                 (_updateConfig?.IsUnderMaintenance ?? false) ||
                 (SmokeFolderOverlay != null &&
-                    SmokeFolderOverlay.Visibility == System.Windows.Visibility.Visible) ||
-                OwnedWindows.OfType<System.Windows.Window>()
+                    SmokeFolderOverlay.Visibility == Visibility.Visible) ||
+                OwnedWindows.OfType<Window>()
                     .Any(window => window.IsVisible))
             {
                 return;
@@ -422,11 +422,11 @@ namespace Updater
                     this,
                     UiText.Instance["ClientUpdateAvailable"],
                     UiText.Instance["ClientUpdateTitle"],
-                    System.Windows.MessageBoxButton.YesNo,
-                    System.Windows.MessageBoxImage.Information,
+                    MessageBoxButton.YesNo,
+                    MessageBoxImage.Information,
                     UiText.Instance["UpdateNow"],
                     UiText.Instance["Later"])
-                    == System.Windows.MessageBoxResult.Yes;
+                    == MessageBoxResult.Yes;
             }
             finally
             {
@@ -435,14 +435,14 @@ namespace Updater
 
             // The window may have been asked to close while the dialog was up.
             if (shouldUpdate && !_closeRequested)
-                StartUpdateTask(Updater.Models.UpdateTypes.Incremental, true);
+                StartUpdateTask(UpdateTypes.Incremental, true);
         }
 
         private void ClientUpdateWindow_Activated(object sender, EventArgs args)
         {
             Dispatcher.BeginInvoke(
                 new Action(ResumeClientUpdateChecks),
-                System.Windows.Threading.DispatcherPriority.Background);
+                DispatcherPriority.Background);
         }
 
         private void InvalidateClientUpdateOffer()

@@ -26,7 +26,7 @@ namespace Updater
         /// Local state is marked current only after the download finished and no cancellation
         /// arrived, so an interrupted run is planned again next time.
         /// </summary>
-        private void UpdateIncrementally(UtilsClasses.PatchManifestSnapshot snapshot, DataContractModels.FileModel[] files, string root, CancellationToken token)
+        private void UpdateIncrementally(PatchManifestSnapshot snapshot, FileModel[] files, string root, CancellationToken token)
         {
             Dispatcher.Invoke(() =>
             {
@@ -39,15 +39,15 @@ namespace Updater
 
             // The baseline is resolved before anything is planned; it is given a way to fetch a
             // snapshot for a URL under the same token.
-            UtilsClasses.PatchManifestSnapshot trusted = UtilsClasses.IncrementalPatchPlan.ResolveBaseline(
+            PatchManifestSnapshot trusted = IncrementalPatchPlan.ResolveBaseline(
                 root, snapshot, _patchDownloadUrl, token,
-                (url, ct) => UtilsClasses.DownloadUtils.GetUpdateInfoSnapshot(url, ct));
-            UtilsClasses.PartialPatchProgress progress = new UtilsClasses.PartialPatchProgress(
-                root, UtilsClasses.LocalPatchState.BaselineRevision(root, trusted));
+                (url, ct) => DownloadUtils.GetUpdateInfoSnapshot(url, ct));
+            PartialPatchProgress progress = new PartialPatchProgress(
+                root, LocalPatchState.BaselineRevision(root, trusted));
             // Existence of the start file for the current language is passed to the planner.
-            bool exists = File.Exists(UtilsClasses.SafePatchPath.Resolve(root,
+            bool exists = File.Exists(SafePatchPath.Resolve(root,
                 GetGameStartPathForCurrentLanguage()));
-            DataContractModels.FileModel[] needed = UtilsClasses.IncrementalPatchPlan.Build(
+            FileModel[] needed = IncrementalPatchPlan.Build(
                 root, files, trusted, progress, exists);
             // Checked before the client-closed requirement and download preparation, so a cancel
             // during planning stops the run before either step.
@@ -76,7 +76,7 @@ namespace Updater
             token.ThrowIfCancellationRequested();
             // The snapshot passed in is recorded here, not the resolved baseline used for
             // planning.
-            UtilsClasses.LocalPatchState.MarkCurrent(root, _patchDownloadUrl, snapshot);
+            LocalPatchState.MarkCurrent(root, _patchDownloadUrl, snapshot);
             // Cleared only after MarkCurrent returns, so if marking throws, the saved partial
             // progress stays on disk.
             progress.ClearAfterCommit();
@@ -104,7 +104,7 @@ namespace Updater
                 // getter never throws into bindings.
                 try
                 {
-                    return File.Exists(UtilsClasses.SafePatchPath.Resolve(
+                    return File.Exists(SafePatchPath.Resolve(
                         SavePath, GetGameStartPathForCurrentLanguage()));
                 }
                 catch (Exception)
@@ -153,15 +153,15 @@ namespace Updater
             }
         }
 
-        public System.Windows.Media.Brush ClientStateBrush
+        public Brush ClientStateBrush
         {
             get
             {
-                if (_hasError) return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 130, 115));
+                if (_hasError) return new SolidColorBrush(Color.FromRgb(255, 130, 115));
                 // Green only when complete and verified or updated this session. Busy and
                 // maintenance states do not change the colour.
-                if (IsUpdateCompleted && (_verifiedThisSession || _updatedThisSession)) return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(127, 235, 180));
-                return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(192, 205, 220));
+                if (IsUpdateCompleted && (_verifiedThisSession || _updatedThisSession)) return new SolidColorBrush(Color.FromRgb(127, 235, 180));
+                return new SolidColorBrush(Color.FromRgb(192, 205, 220));
             }
         }
 
@@ -170,7 +170,7 @@ namespace Updater
             : T("УСТАНОВИТЬ", "INSTALL");
         public string ServerStateText => GetServerStatusText(_serverState);
         public string ServerInfoText => "High Five x100";
-        public System.Windows.Media.Brush ServerStateBrush => GetServerStatusBrush(_serverState);
+        public Brush ServerStateBrush => GetServerStatusBrush(_serverState);
         /// <summary>
         /// These computed properties have no setters of their own, so every change that affects
         /// them must pass through here.
@@ -479,7 +479,7 @@ namespace Updater
             };
             System.Windows.Media.Animation.Storyboard.SetTargetName(scalePulseX, "ProgressTextScale");
             System.Windows.Media.Animation.Storyboard.SetTargetProperty(scalePulseX,
-                new System.Windows.PropertyPath(System.Windows.Media.ScaleTransform.ScaleXProperty));
+                new PropertyPath(ScaleTransform.ScaleXProperty));
             _progressAnimationStoryboard.Children.Add(scalePulseX);
 
             var scalePulseY = new System.Windows.Media.Animation.DoubleAnimation
@@ -495,7 +495,7 @@ namespace Updater
             };
             System.Windows.Media.Animation.Storyboard.SetTargetName(scalePulseY, "ProgressTextScale");
             System.Windows.Media.Animation.Storyboard.SetTargetProperty(scalePulseY,
-                new System.Windows.PropertyPath(System.Windows.Media.ScaleTransform.ScaleYProperty));
+                new PropertyPath(ScaleTransform.ScaleYProperty));
             _progressAnimationStoryboard.Children.Add(scalePulseY);
 
             // Анимация запускается или останавливается в зависимости от _shouldAnimateProgress
@@ -767,7 +767,7 @@ namespace Updater
             return config?.UpdaterVersion.ToString() ?? DISPLAY_VERSION;
         }
 
-        private async System.Threading.Tasks.Task<bool> TryStartLauncherSelfUpdateAsync()
+        private async Task<bool> TryStartLauncherSelfUpdateAsync()
         {
             if (!LauncherSelfUpdateService.IsUpdateAvailable(_updateConfig, VERSION))
                 return false;
