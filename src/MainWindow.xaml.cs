@@ -856,7 +856,7 @@ namespace Updater
                         }
                     });
 
-                                Info = Loc("Установка обновления лаунчера...", "Installing launcher update...", "กำลังติดตั้งอัปเดตลอนเชอร์...");
+                Info = Loc("Установка обновления лаунчера...", "Installing launcher update...", "กำลังติดตั้งอัปเดตลอนเชอร์...");
                 DownloadInfo = null;
 
                 LauncherSelfUpdateService.StartSelfUpdater(
@@ -900,11 +900,11 @@ namespace Updater
         /// Negative input gives "?". The decimal separator follows the current culture.
         /// </summary>
         private static string FormatBytes(long bytes)
-{
-    if (bytes < 0) return "?";
-    if (bytes >= 1048576L) return (bytes / 1048576.0).ToString("0.0") + " MB";
-    return (bytes / 1024.0).ToString("0.0") + " KB";
-}
+        {
+            if (bytes < 0) return "?";
+            if (bytes >= 1048576L) return (bytes / 1048576.0).ToString("0.0") + " MB";
+            return (bytes / 1024.0).ToString("0.0") + " KB";
+        }
         private void TogglePause()
         {
             // Pausing is ignored unless an operation is running and supports pausing.

@@ -217,20 +217,20 @@ namespace Updater
 			switch (buttons)
 			{
 				case MessageBoxButton.OKCancel:
-				PrimaryButtonText = L("OK", "OK", "ตกลง");
-				SecondaryButtonText = L("Отмена", "Cancel", "ยกเลิก");
+					PrimaryButtonText = L("OK", "OK", "ตกลง");
+					SecondaryButtonText = L("Отмена", "Cancel", "ยกเลิก");
 					SecondaryButtonVisibility = Visibility.Visible;
 					break;
 
 				case MessageBoxButton.YesNo:
 				case MessageBoxButton.YesNoCancel:
-				PrimaryButtonText = L("Да", "Yes", "ใช่");
-				SecondaryButtonText = L("Нет", "No", "ไม่");
+					PrimaryButtonText = L("Да", "Yes", "ใช่");
+					SecondaryButtonText = L("Нет", "No", "ไม่");
 					SecondaryButtonVisibility = Visibility.Visible;
 					break;
 
 				default:
-				PrimaryButtonText = L("OK", "OK", "ตกลง");
+					PrimaryButtonText = L("OK", "OK", "ตกลง");
 					SecondaryButtonText = String.Empty;
 					SecondaryButtonVisibility = Visibility.Collapsed;
 					break;

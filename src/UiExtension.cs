@@ -75,7 +75,7 @@ namespace Updater
 			// Navigation
 			["Home"] = new[] { "Главная", "Home" },
 			["News"] = new[] { "Новости", "News" },
-		["Notifications"] = new[] { "Уведомления", "Notifications" },
+			["Notifications"] = new[] { "Уведомления", "Notifications" },
 			["Settings"] = new[] { "Настройки", "Settings" },
 			["VerifyFiles"] = new[] { "Проверить файлы", "Verify files" },
 			["ClientFolder"] = new[] { "Папка клиента", "Client folder" },
@@ -101,16 +101,16 @@ namespace Updater
 			["Back"] = new[] { "Назад", "Back" },
 			["LoadingNews"] = new[] { "Загружаем новости...", "Loading news..." },
 			["Read"] = new[] { "ЧИТАТЬ  →", "READ  →" },
-	["EventCenter"] = new[] { "ЦЕНТР СОБЫТИЙ", "EVENT CENTER" },
-	["NoNotifications"] = new[] { "Уведомлений пока нет", "No notifications yet" },
-	["NotificationsDetail"] = new[] {
-		"Здесь будут появляться реальные события лаунчера и сервера"
-		+ " после подключения источника уведомлений. Сейчас тестовые"
-		+ " сообщения отключены.",
-		"Launcher and server events will appear here when the"
-		+ " notification feed is connected."
-	},
-	["NotificationsDisconnected"] = new[] { "ИСТОЧНИК УВЕДОМЛЕНИЙ НЕ ПОДКЛЮЧЕН", "NOTIFICATION FEED NOT CONNECTED" },
+			["EventCenter"] = new[] { "ЦЕНТР СОБЫТИЙ", "EVENT CENTER" },
+			["NoNotifications"] = new[] { "Уведомлений пока нет", "No notifications yet" },
+			["NotificationsDetail"] = new[] {
+				"Здесь будут появляться реальные события лаунчера и сервера"
+				+ " после подключения источника уведомлений. Сейчас тестовые"
+				+ " сообщения отключены.",
+				"Launcher and server events will appear here when the"
+				+ " notification feed is connected."
+			},
+			["NotificationsDisconnected"] = new[] { "ИСТОЧНИК УВЕДОМЛЕНИЙ НЕ ПОДКЛЮЧЕН", "NOTIFICATION FEED NOT CONNECTED" },
 			// Settings
 			["ClientParameters"] = new[] { "ПАРАМЕТРЫ КЛИЕНТА", "CLIENT SETTINGS" },
 			["General"] = new[] { "Основные", "General" },
@@ -125,7 +125,7 @@ namespace Updater
 			["CurrentPath"] = new[] { "ТЕКУЩИЙ ПУТЬ", "CURRENT PATH" },
 			["SelectFolder"] = new[] { "Выбрать папку клиента", "Select client folder" },
 			["FolderChangeDetail"] = new[] { "После смены папки нажмите «Проверить» или «Установить», чтобы проверить или скачать клиент.", "After changing the folder, select Verify or Install to check or download the client." },
-		["SelectLanguage"] = new[] { "Выберите язык лаунчера. Изменение применяется сразу.", "Choose the launcher language. Changes apply immediately." },
+			["SelectLanguage"] = new[] { "Выберите язык лаунчера. Изменение применяется сразу.", "Choose the launcher language. Changes apply immediately." },
 			["AboutDetail"] = new[] { "Лаунчер Symeria - Another World. High Five x100.", "Symeria - Another World launcher. High Five x100." },
 			["LauncherVersion"] = new[] { "Версия лаунчера", "Launcher version" },
 			["Chronicles"] = new[] { "Хроники", "Chronicles" },
