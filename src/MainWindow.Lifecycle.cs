@@ -90,7 +90,7 @@ namespace Updater
                     ? "Symeria Launcher"
                     : _updateConfig.UpdaterTitle;
                 LangInfo.LanguageChanged += OnLanguageChangedGlobal;
-                DionTownButton.Style = (Style)FindResource("TabButtonActive");
+                HomeButton.Style = (Style)FindResource("TabButtonActive");
                 RefreshAllBindings();
                 ApplyHomeNews(null);
                 ApplyServerStatus(_cachedServerStatus);

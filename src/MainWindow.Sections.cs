@@ -305,7 +305,7 @@ namespace Updater
             NewsContent.Visibility = Visibility.Collapsed;
             SettingsContent.Visibility = Visibility.Visible;
             AnimateSmokeSection("settings");
-            DionTownButton.Style = (Style)FindResource("TabButton");
+            HomeButton.Style = (Style)FindResource("TabButton");
             NewsButton.Style = (Style)FindResource("TabButton");
             SettingsButton.Style = (Style)FindResource("TabButtonActive");
             RadioRus.IsChecked = LangInfo.Lang == Languages.Rus;

@@ -171,7 +171,7 @@ namespace Updater
 
         private void ShowHomeTab()
         {
-            ShowSection("home", HomeContent, DionTownButton);
+            ShowSection("home", HomeContent, HomeButton);
         }
 
         private void ShowNewsTab()
@@ -192,7 +192,7 @@ namespace Updater
                 view.Visibility = view == content ? Visibility.Visible : Visibility.Collapsed;
             }
             AnimateSmokeSection(section);
-            foreach (var button in new[] { DionTownButton, NewsButton, SettingsButton })
+            foreach (var button in new[] { HomeButton, NewsButton, SettingsButton })
             {
                 button.Style = (Style)FindResource(button == tab ? "TabButtonActive" : "TabButton");
             }
