@@ -190,7 +190,7 @@ namespace Updater
 
         private Brush GetServerStatusBrush(string status)
         {
-            var colors = status == "comingsoon"
+            var color = status == "comingsoon"
                 ? "#B879FF"
                 : status == "busy"
                     ? "#F0A51F"
@@ -202,7 +202,7 @@ namespace Updater
                                 ? "#AAB6C7"
                                 : "#57D34D";
             // A new brush is parsed from the hex string on every call.
-            return (Brush)new BrushConverter().ConvertFromString(colors);
+            return (Brush)new BrushConverter().ConvertFromString(color);
         }
 
         private void Registration_Click(object sender, RoutedEventArgs e)

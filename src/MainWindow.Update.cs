@@ -41,7 +41,7 @@ using Rectangle = System.Windows.Shapes.Rectangle;
 
 namespace Updater
 {
-	public partial class MainWindow : Window, INotifyPropertyChanged, IComponentConnector
+	public partial class MainWindow : Window, INotifyPropertyChanged
 	{
 		private void UpdateUITexts()
 		{
